@@ -1,0 +1,7 @@
+namespace Services.WCF.Hosting
+{
+    /// <summary>
+    /// Supplies the list returned by EnumerateServices.
+    /// </summary>
+    public delegate HostControllerEntry[] EnumServices();
+}
