@@ -62,6 +62,7 @@ namespace Services.WCF.Hosting {
                 subscriber.HostInformation(AppDomain.CurrentDomain, new HostEventArgs(string.Format("Creating Domain {0}...", domainName)));
 
                 AppDomainSetup domainSetup = new AppDomainSetup();
+                domainSetup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
                 // Assemblies load from shadow copies, so the files on disk can be replaced while
                 // services run.
                 domainSetup.ShadowCopyFiles = "true";
@@ -166,7 +167,7 @@ namespace Services.WCF.Hosting {
                 //add the subscriber as behavior for all endpoints
                 foreach (ServiceEndpoint endpoint in host.Description.Endpoints) {
                     subscriber.HostInformation(AppDomain.CurrentDomain, new HostEventArgs(String.Format("Adding Endpoint {0}...", endpoint.Address)));
-                    endpoint.Behaviors.Add(subscriber);
+                    endpoint.Behaviors.Add((IEndpointBehavior)subscriber);
                 }
 
                 host.Open();

@@ -263,29 +263,29 @@ namespace Services.WCF.Hosting
 					{
 						HostControllerEntry elem = new HostControllerEntry();
 						// Enabled only sets the starting value. A domain that is not loaded
-						// replaces it with Unloaded outright. A loaded one adds Hosting to it, so
-						// a disabled entry that is running reports Disabled | Hosting.
+						// replaces it with NONE outright. A loaded one adds ACTIVE to it, so
+						// a disabled entry that is running reports DISABLED | ACTIVE.
 						Status state = 0;
 
 						status = entry.Enabled;
 
 						if (status == false)
 						{
-							state = Status.Disabled;
+							state = Status.DISABLED;
 						}
 						else if (status == true)
 						{
-							state = Status.Enabled;
+							state = Status.ENABLED;
 						}
 
 						status = Host.IsValidDomain(entry.Name);
 						if (status == false)
 						{
-							state = Status.Unloaded;
+							state = Status.NONE;
 						}
 						else if (status == true)
 						{
-							state |= Status.Hosting;
+							state |= Status.ACTIVE;
 						}
 
 						elem.Name = entry.Name;
