@@ -13,10 +13,12 @@ namespace Tests
     {
         public const string Service1 = "http://localhost:1811/Service1", Service2 = "http://localhost:1812/Service2";
 
-        public HostService() : this(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock")) { }
+        public HostService() : this(AppDomain.CurrentDomain.BaseDirectory) { }
 
-        private HostService(string lockFile)
-            : base("mono-service", "--no-daemon -l:" + lockFile + " Services.WCF.Hosting.exe", lockFile)
+        internal HostService(string folder) : this(folder, Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock")) { }
+
+        private HostService(string folder, string lockFile)
+            : base("mono-service", "--no-daemon -l:" + lockFile + " Services.WCF.Hosting.exe", lockFile, folder)
         {
             try
             {
@@ -120,6 +122,30 @@ namespace Tests
             Assert.Contains("Shut down protected domain Service1.", host.Output);
             Assert.Contains("Shut down protected domain Service2.", host.Output);
             Assert.Contains("Unloading Service2", host.Output);
+        }
+
+        [Fact]
+        public void ServiceConfigFileInASubdirectoryIsTheOneItsDomainReads()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(folder, "conf"));
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            File.Move(Path.Combine(folder, "Service2.config"), Path.Combine(folder, "conf", "Service2.config"));
+            string config = Path.Combine(folder, "Services.WCF.Hosting.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("\"Service2.config\"", "\"conf/Service2.config\""));
+            try
+            {
+                using (HostService host = new HostService(folder))
+                {
+                    host.Controller.Start("Service2");
+                    Assert.Equal("one", RunningProgram.Client<IService1>(HostService.Service2).MyOperation4(new[] { "one" }));
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 

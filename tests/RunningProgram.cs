@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// A program started from the build output as a user starts it, with its standard output kept.
+    /// A program started from the build output (or a copy of it) as a user starts it, with its standard output kept.
     /// A lock file means mono-service, stopped as the README says; otherwise closing standard
     /// input stops it.
     /// </summary>
@@ -23,12 +23,12 @@ namespace Tests
         private readonly StringBuilder output = new StringBuilder();
         private readonly string lockFile;
 
-        public RunningProgram(string file, string arguments, string lockFile = null)
+        public RunningProgram(string file, string arguments, string lockFile = null, string folder = null)
         {
             this.lockFile = lockFile;
             process = Process.Start(new ProcessStartInfo(file, arguments)
             {
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                WorkingDirectory = folder ?? AppDomain.CurrentDomain.BaseDirectory,
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,

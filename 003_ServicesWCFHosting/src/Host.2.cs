@@ -73,9 +73,8 @@ namespace Services.WCF.Hosting {
                     string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, configFile);
 
                     if (File.Exists(fileName)) {
-                        // Only the bare file name is kept, so it is looked up relative to the new
-                        // domain's application base.
-                        domainSetup.ConfigurationFile = Path.GetFileName(fileName);
+                        // The full path is kept, so a file in a subdirectory of the base is found.
+                        domainSetup.ConfigurationFile = fileName;
                         subscriber.HostInformation(AppDomain.CurrentDomain, new HostEventArgs(string.Format("Using configuration file '{0}'...", fileName)));
                     }
                     else {
