@@ -11,6 +11,6 @@ namespace Services.WCF.Hosting
         ENABLED = 1,
         DISABLED = 2,
         ACTIVE = 4,
-        INACTIVE = (DISABLED | ACTIVE)
+        INACTIVE = 8
     }
 }
