@@ -126,6 +126,7 @@ namespace Services.WCF.Hosting
 				Logger.Write(log);
 				this.Remove(name);
 			}
+			this.Close();
 		}
 
 		protected virtual void Create(string name)
