@@ -38,9 +38,10 @@ namespace Services.WCF.Hosting {
 
         public static string[] Domains {
             get {
-                string[] domains = new string[Host.children.Keys.Count];
+                string[] domains;
 
                 lock (Host.children) {
+                    domains = new string[Host.children.Keys.Count];
                     Host.children.Keys.CopyTo(domains, 0);
                 }
                 return domains;
