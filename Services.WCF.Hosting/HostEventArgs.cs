@@ -11,7 +11,7 @@ namespace Services.WCF.Hosting
 			this.message = message;
 		}
 
-		public string Messsage
+		public string Message
 		{
 			get { return message; }
 		}

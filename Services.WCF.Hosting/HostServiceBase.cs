@@ -594,7 +594,7 @@ namespace Services.WCF.Hosting
 			log.Priority = -1;
 			log.Title = "Host Service Information";
 			log.Categories.Add("Services.WCF.Hosting.Monitor.AppDomain");
-			log.Message = args.Messsage;
+			log.Message = args.Message;
 			log.Severity = TraceEventType.Information;
 			Logger.Write(log);
 		}
