@@ -158,7 +158,6 @@ namespace Services.WCF.Hosting
 					// With a configuration file path, no base address is passed from here.
 					address = new Uri[0];
 				}
-				Type subtype = Type.GetType(cfg.Subscriber);
 				// Each domain gets its own subscriber instance, separate from the one watching the
 				// control endpoint.
 				ISubscriber subscriber = InitializeMonitor();
@@ -257,8 +256,6 @@ namespace Services.WCF.Hosting
 				hostController.OnRecycle += new RecycleHosting(this.Update);
 				hostController.OnEnumServices = delegate
 				{
-					bool status;
-
 					List<HostControllerEntry> collection = new List<HostControllerEntry>();
 					foreach (ServiceConfigurationElement entry in this.configuration.Services)
 					{
@@ -266,25 +263,22 @@ namespace Services.WCF.Hosting
 						// Enabled only sets the starting value. A domain that is not loaded
 						// replaces it with NONE outright. A loaded one adds ACTIVE to it, so
 						// a disabled entry that is running reports DISABLED | ACTIVE.
-						Status state = 0;
+						Status state = Status.NONE;
 
-						status = entry.Enabled;
-
-						if (status == false)
+						if (!entry.Enabled)
 						{
 							state = Status.DISABLED;
 						}
-						else if (status == true)
+						else
 						{
 							state = Status.ENABLED;
 						}
 
-						status = Host.IsValidDomain(entry.Name);
-						if (status == false)
+						if (!Host.IsValidDomain(entry.Name))
 						{
 							state = Status.NONE;
 						}
-						else if (status == true)
+						else
 						{
 							state |= Status.ACTIVE;
 						}
